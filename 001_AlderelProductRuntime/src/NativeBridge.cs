@@ -386,6 +386,24 @@ public sealed partial class NativeBridge : IAsyncDisposable {
     JsonException => "JsonError", SocketException => "SocketError", _ => "ProtocolError"
   };
 
+  /// <summary>
+  /// Appends one JSON line per exchange to the diagnostics file, with the path redacted. Exchanges
+  /// without an error are written only when diagnosticSuccess is set, and a failed write never
+  /// fails the exchange.
+  /// </summary>
+  private void Record(string method, string path, int status, string stage, int inputBytes, int? upstreamStatus,
+                      string? kind, int responseBytes, int? upstreamBytes, Exception? error) {
+    if (error is null && !diagnosticSuccess) return;
+    var line = new JsonObject {
+      ["utc"] = DateTimeOffset.UtcNow.ToString("O"), ["method"] = method, ["path"] = SafeDiagnosticPath(path),
+      ["status"] = status, ["stage"] = stage, ["inputBytes"] = inputBytes, ["upstreamStatus"] = upstreamStatus,
+      ["kind"] = kind, ["responseBytes"] = responseBytes, ["upstreamBytes"] = upstreamBytes
+    };
+    if (error is not null) { line["failure"] = FailureCode(error); line["upstreamPhase"] = UpstreamPhase(error); }
+    try { lock (logLock) File.AppendAllText(diagnostics, line.ToJsonString() + "\n"); }
+    catch (Exception writeError) when (writeError is IOException or UnauthorizedAccessException) { }
+  }
+
   public static string SafeDiagnosticPath(string target) {
     var path = target.Split('?')[0].Split('#')[0];
     // Paths outside the routed prefixes, or with characters outside printable ASCII, are logged

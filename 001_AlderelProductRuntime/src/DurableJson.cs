@@ -1,0 +1,13 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+namespace Alderel.ProductRuntime;
+/// <summary>
+/// JSON records that survive a crash: a write goes to a temporary file in the same folder, is
+/// flushed to disk and then moved over the target, so a reader sees the old or the new record.
+/// </summary>
+public static class DurableJson
+{
+    public static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
+    public static JsonObject Read(string path) => JsonNode.Parse(File.ReadAllBytes(SafePaths.Regular(path))) as JsonObject ?? throw new InvalidDataException("JSON object required");
+    public static void Write(string path, JsonNode value) => GameFileSafety.Publish(path, JsonSerializer.SerializeToUtf8Bytes(value, Options));
+}

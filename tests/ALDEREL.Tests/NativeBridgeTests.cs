@@ -1,0 +1,43 @@
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+namespace Alderel.ProductRuntime.Tests;
+public class NativeBridgeTests
+{
+    const string Profile = "0123456789abcdef01234567", Pin = "0000000000000000000000000000000000000000000000000000000000000000";
+    /// <summary>A backend that is never reached: the exchanges here fail before going upstream.</summary>
+    sealed class UnusedBackend : IBackend
+    {
+        public Uri Origin { get; } = new("https://127.0.0.1:9");
+        public string? TlsSha256 => Pin;
+        public bool External => true;
+        public Task VerifyAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task<HttpReply> SendAsync(string method, string path, Dictionary<string, string> headers, byte[] body, CancellationToken cancellationToken) => throw new IOException("not reached");
+    }
+
+    /// <summary>Sends one raw request to the bridge over TLS and returns the raw reply.</summary>
+    internal static async Task<string> ExchangeAsync(int port, string request)
+    {
+        using var tcp = new TcpClient(); await tcp.ConnectAsync("127.0.0.1", port);
+        await using var ssl = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
+        await ssl.AuthenticateAsClientAsync("127.0.0.1");
+        await ssl.WriteAsync(Encoding.ASCII.GetBytes(request));
+        using var reply = new MemoryStream(); await ssl.CopyToAsync(reply);
+        return Encoding.Latin1.GetString(reply.ToArray());
+    }
+
+    [Fact]
+    public async Task FailedExchangeIsRecordedWithItsPathRedacted()
+    {
+        using var temp = new TempDirectory(); var tls = BridgeTlsAssets.Ensure(temp.Path); var log = temp.Sub("bridge.jsonl");
+        await using var bridge = new NativeBridge(new UnusedBackend(), Profile, tls.CertificatePath, tls.PrivateKeyPath, Pin, log, port: 0);
+        await bridge.StartAsync();
+        var reply = await ExchangeAsync(bridge.Port, "GET /client/profile/" + Profile + "/../items HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+        Assert.StartsWith("HTTP/1.1 400", reply);
+        var line = JsonNode.Parse(File.ReadAllLines(log).Single())!.AsObject();
+        Assert.Equal("/client/profile/[redacted]/../items", J.String(line, "path"));
+        Assert.Equal(400, line["status"]!.GetValue<int>());
+        Assert.Equal("io-failure", J.String(line, "failure"));
+    }
+}
