@@ -40,4 +40,21 @@ public class NativeBridgeTests
         Assert.Equal(400, line["status"]!.GetValue<int>());
         Assert.Equal("io-failure", J.String(line, "failure"));
     }
+
+    [Fact]
+    public async Task BridgeScalesAndCompressesARoutedReplyAndRefusesAnUnroutedPath()
+    {
+        using var temp = new TempDirectory(); Directory.CreateDirectory(temp.Sub("server", "client"));
+        File.WriteAllText(temp.Sub("server", "client", "locations.json"), "{\"err\":0,\"data\":{\"locations\":{\"w\":{\"Id\":\"Woods\",\"EscapeTimeLimit\":40}}}}");
+        using var server = new StandInServer(temp.Sub("server"));
+        var backend = new RemoteBackend(server.Origin, server.Sha256); await backend.WaitReadyAsync(default);
+        var tls = BridgeTlsAssets.Ensure(temp.Path);
+        await using var bridge = new NativeBridge(backend, Profile, tls.CertificatePath, tls.PrivateKeyPath, server.Sha256, temp.Sub("bridge.jsonl"), port: 0, raidDurationMultiplier: 1.5m);
+        await bridge.StartAsync();
+        var reply = await ExchangeAsync(bridge.Port, "POST /client/locations HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: 2\r\n\r\n{}");
+        Assert.StartsWith("HTTP/1.1 200", reply);
+        using var zlib = new System.IO.Compression.ZLibStream(new MemoryStream(Encoding.Latin1.GetBytes(reply[(reply.IndexOf("\r\n\r\n") + 4)..])), System.IO.Compression.CompressionMode.Decompress);
+        Assert.Equal(60, JsonNode.Parse(zlib)!["data"]!["locations"]!["w"]!["EscapeTimeLimit"]!.GetValue<int>());
+        Assert.StartsWith("HTTP/1.1 400", await ExchangeAsync(bridge.Port, "GET /launcher/server/list HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"));
+    }
 }
