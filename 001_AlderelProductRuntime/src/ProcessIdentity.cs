@@ -16,6 +16,13 @@ public sealed record ProcessIdentity(int Pid, ulong CreatedTicks, string Path)
     public JsonObject ToJson() => new() { ["pid"] = Pid, ["createdTicks"] = CreatedTicks.ToString(CultureInfo.InvariantCulture), ["path"] = Path };
     /// <summary>Same pid and creation time, and the same image path ignoring case.</summary>
     public bool Same(ProcessIdentity other) => Pid == other.Pid && CreatedTicks == other.CreatedTicks && Path.Equals(other.Path, StringComparison.OrdinalIgnoreCase);
+    /// <summary>Reads the identity of a live pid (Windows only).</summary>
+    public static ProcessIdentity Of(int pid)
+    {
+        using var handle = Native.OpenProcess(0x1000, false, (uint)pid);
+        if (handle.IsInvalid) throw new Win32Exception();
+        return Read(handle, pid);
+    }
     /// <summary>Reads the identity of the process behind an open handle (Windows only).</summary>
     internal static ProcessIdentity Read(SafeProcessHandle handle, int pid)
     {

@@ -3,11 +3,11 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
 namespace Alderel.ProductRuntime;
-/// <summary>Process and listener tables of the machine (Windows only).</summary>
+/// <summary>The machine's listener table (Windows only) and the processes of one image.</summary>
 internal static class WindowsProcesses
 {
     const int InetFamily = 2, OwnerPidListener = 3, RowBytes = 24, ListenState = 2, MaxRows = 65536;
-    const uint InsufficientBuffer = 122, QueryLimited = 0x1000;
+    const uint InsufficientBuffer = 122;
     /// <summary>The IPv4 listeners on port bound to loopback or to every address, with their owning pid.</summary>
     public static IReadOnlyList<TcpListenerIdentity> Listeners(int port)
     {
@@ -51,19 +51,18 @@ internal static class WindowsProcesses
         }
         return result;
     }
-    /// <summary>The live processes whose image is exePath, compared as full paths ignoring case.</summary>
+    /// <summary>
+    /// The live processes whose image is exePath, compared as full paths ignoring case. The
+    /// creation time is the process's start as a FILETIME, the value GetProcessTimes gives.
+    /// </summary>
     public static IReadOnlyList<ProcessIdentity> GameProcesses(string exePath)
     {
         var wanted = Path.GetFullPath(exePath); var result = new List<ProcessIdentity>();
         foreach (var process in Process.GetProcesses())
             using (process)
-            {
-                using var handle = Native.OpenProcess(QueryLimited, false, (uint)process.Id);
-                // Processes this user may not query cannot be the game it started.
-                if (handle.IsInvalid) continue;
-                try { var identity = ProcessIdentity.Read(handle, process.Id); if (identity.Path.Equals(wanted, StringComparison.OrdinalIgnoreCase)) result.Add(identity); }
-                catch (Win32Exception) { }
-            }
+                // Processes this user may not inspect, or that exit meanwhile, cannot be the game it started.
+                try { if (process.MainModule?.FileName is { } image && image.Equals(wanted, StringComparison.OrdinalIgnoreCase)) result.Add(new(process.Id, (ulong)process.StartTime.ToFileTimeUtc(), image)); }
+                catch (Exception error) when (error is Win32Exception or InvalidOperationException or NotSupportedException) { }
         return result;
     }
 }
