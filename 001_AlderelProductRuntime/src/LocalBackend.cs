@@ -10,7 +10,7 @@ namespace Alderel.ProductRuntime;
 /// </summary>
 public sealed class LocalBackend : ILocalBackend, IDisposable
 {
-    const int Port = 6969; const uint CloseMessage = 0x0010;
+    const int Port = 6969;
     readonly string receiptPath, executable, workingDirectory;
     // The receipt as this backend read it when made; an ownership mismatch is proven against it.
     readonly JsonObject? prior; readonly string? priorSha256;
@@ -116,8 +116,7 @@ public sealed class LocalBackend : ILocalBackend, IDisposable
     public async Task StopAsync(bool allowForce = false, CancellationToken cancellationToken = default)
     {
         if (retained is null) return;
-        var pid = (uint)retained.Identity.Pid;
-        Native.EnumWindows((window, _) => { if (Native.GetWindowThreadProcessId(window, out var owner) != 0 && owner == pid) Native.PostMessageW(window, CloseMessage, 0, 0); return true; }, 0);
+        retained.CloseWindows();
         var state = "stopped";
         if (!await Task.Run(() => retained.WaitExit(TimeSpan.FromSeconds(30)), cancellationToken))
         {

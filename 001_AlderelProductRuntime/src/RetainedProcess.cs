@@ -8,7 +8,7 @@ namespace Alderel.ProductRuntime;
 /// </summary>
 internal sealed class RetainedProcess : IDisposable
 {
-    const uint TerminateAccess = 0x0001, QueryLimited = 0x1000, Synchronize = 0x00100000, InvalidParameter = 87, WaitObject0 = 0;
+    const uint TerminateAccess = 0x0001, CloseMessage = 0x0010, QueryLimited = 0x1000, Synchronize = 0x00100000, InvalidParameter = 87, WaitObject0 = 0;
     public SafeProcessHandle Handle { get; }
     public ProcessIdentity Identity { get; }
     RetainedProcess(SafeProcessHandle handle, ProcessIdentity identity) { Handle = handle; Identity = identity; }
@@ -36,6 +36,12 @@ internal sealed class RetainedProcess : IDisposable
     public bool Exited => Native.WaitForSingleObject(Handle, 0) == WaitObject0;
     /// <summary>Waits up to the timeout for the process to exit.</summary>
     public bool WaitExit(TimeSpan timeout) => Native.WaitForSingleObject(Handle, (uint)timeout.TotalMilliseconds) == WaitObject0;
+    /// <summary>Posts WM_CLOSE to every top-level window of the process, the way a user closes it.</summary>
+    public void CloseWindows()
+    {
+        var pid = (uint)Identity.Pid;
+        Native.EnumWindows((window, _) => { if (Native.GetWindowThreadProcessId(window, out var owner) != 0 && owner == pid) Native.PostMessageW(window, CloseMessage, 0, 0); return true; }, 0);
+    }
     public void Terminate() { if (!Native.TerminateProcess(Handle, 1) && !Exited) throw new Win32Exception(); }
     public void Dispose() => Handle.Dispose();
 }
