@@ -12,8 +12,8 @@ public sealed class LocalBackend : ILocalBackend, IDisposable
 {
     const int Port = 6969;
     readonly string receiptPath, executable, workingDirectory;
-    // The receipt as this backend read it when made; an ownership mismatch is proven against it.
-    readonly JsonObject? prior; readonly string? priorSha256;
+    // The receipt as this backend last read or wrote it; an ownership mismatch is proven against it.
+    JsonObject? prior; string? priorSha256;
     RemoteBackend remote = new("https://127.0.0.1:" + Port);
     RetainedProcess? retained;
     public LocalBackend(JsonObject config, string directory)
@@ -91,8 +91,12 @@ public sealed class LocalBackend : ILocalBackend, IDisposable
     LocalBackendOwnershipMismatchException Mismatch(ProcessIdentity? listener) => new(new JsonObject { ["port"] = Port, ["executable"] = executable, ["workingDirectory"] = workingDirectory,
         ["listener"] = listener?.ToJson() ?? prior?["process"]?.DeepClone(), ["priorReceiptSha256"] = priorSha256 });
     void Retain(RetainedProcess process, string ownership) { retained = process; Ownership = ownership; Save("running"); }
-    void Save(string state) => DurableJson.Write(receiptPath, new JsonObject { ["schemaVersion"] = 1, ["port"] = Port, ["executable"] = executable, ["workingDirectory"] = workingDirectory,
-        ["ownership"] = Ownership, ["state"] = state, ["process"] = retained?.Identity.ToJson() });
+    void Save(string state)
+    {
+        prior = new JsonObject { ["schemaVersion"] = 1, ["port"] = Port, ["executable"] = executable, ["workingDirectory"] = workingDirectory,
+            ["ownership"] = Ownership, ["state"] = state, ["process"] = retained?.Identity.ToJson() };
+        DurableJson.Write(receiptPath, prior); priorSha256 = SafePaths.Sha256(receiptPath);
+    }
     /// <summary>
     /// Pings until the server answers, for up to 90 seconds; a server not yet retained (after an
     /// owner restart) is adopted or attached first. A server that exits meanwhile fails at once.
