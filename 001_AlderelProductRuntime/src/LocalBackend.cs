@@ -69,7 +69,8 @@ public sealed class LocalBackend : ILocalBackend, IDisposable
             if (!Configured(J.String(prior, "executable"), J.String(prior, "workingDirectory"))) throw Mismatch(null);
             var ownership = J.String(prior, "ownership");
             if (ownership == "created" && !AllowDiskRecovery) throw new InvalidOperationException("Finish the game before recovering the local server");
-            try { Retain(RetainedProcess.Open(ProcessIdentity.FromJson(prior["process"]!.AsObject()).Pid, ProcessIdentity.FromJson(prior["process"]!.AsObject()), true, Port), ownership); return; }
+            var recorded = ProcessIdentity.FromJson(prior["process"]!.AsObject());
+            try { Retain(RetainedProcess.Open(recorded.Pid, recorded, true, Port), ownership); return; }
             catch (ProcessGoneException) { }
         }
         var listener = WindowsProcesses.Listeners(Port).FirstOrDefault();
