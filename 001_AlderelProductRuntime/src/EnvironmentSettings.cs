@@ -34,6 +34,7 @@ public sealed class EnvironmentSettings
         var before = File.ReadAllBytes(settingsPath);
         if (SafePaths.Sha256(before) != expectedRevision) throw new InvalidOperationException("Server settings changed; reload them before applying");
         var after = JsonSerializer.SerializeToUtf8Bytes(settings, DurableJson.Options);
+        // The helper must accept the new bytes before the server is stopped for them.
         tool.Checksum(after);
         var journal = new JsonObject { ["schemaVersion"] = 1, ["requestId"] = requestId, ["phase"] = "prepared", ["beforeSha256"] = SafePaths.Sha256(before),
             ["before"] = Convert.ToBase64String(before), ["afterSha256"] = SafePaths.Sha256(after), ["after"] = Convert.ToBase64String(after) };

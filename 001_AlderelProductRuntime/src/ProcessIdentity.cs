@@ -19,7 +19,8 @@ public sealed record ProcessIdentity(int Pid, ulong CreatedTicks, string Path)
     /// <summary>Reads the identity of a live pid (Windows only).</summary>
     public static ProcessIdentity Of(int pid)
     {
-        using var handle = Native.OpenProcess(0x1000, false, (uint)pid);
+        const uint QueryLimited = 0x1000;
+        using var handle = Native.OpenProcess(QueryLimited, false, (uint)pid);
         if (handle.IsInvalid) throw new Win32Exception();
         return Read(handle, pid);
     }
