@@ -14,6 +14,7 @@ public sealed class GameSession : IAsyncDisposable
     readonly JsonObject config; readonly IBackend backend; readonly GameFiles files;
     readonly string directory, gameDirectory, recordPath;
     NativeBridge? bridge; ProtectionGate? gate; RetainedProcess? game;
+    Thread? gateThread; ManualResetEventSlim? gateRelease;
     public GameSession(JsonObject config, string directory, IBackend backend)
     {
         this.config = config; this.backend = backend; this.directory = SafePaths.Directory(directory);
@@ -53,7 +54,7 @@ public sealed class GameSession : IAsyncDisposable
         try
         {
             var protection = config["gameConnections"] as JsonObject ?? [];
-            gate = new ProtectionGate(J.String(protection, "launcher", "")!, Path.Combine(gameDirectory, Executable), protection["inventory"] as JsonObject ?? [], requireGameConnections);
+            gate = await HoldGateAsync(() => new ProtectionGate(J.String(protection, "launcher", "")!, Path.Combine(gameDirectory, Executable), protection["inventory"] as JsonObject ?? [], requireGameConnections));
             var addOns = new JsonArray(new[] { IcebreakerProgression.Admit(config), LocalCertificateExperiment.Admit(config, backend is LocalBackend, backend.Origin, requireGameConnections) }.OfType<JsonObject>().ToArray());
             var tls = config["bridgeTls"]!.AsObject();
             bridge = new NativeBridge(backend, profile, J.String(tls, "certificatePath"), J.String(tls, "privateKeyPath"), backend.TlsSha256 ?? throw new InvalidOperationException("Connect to the server first"),
@@ -120,10 +121,28 @@ public sealed class GameSession : IAsyncDisposable
         game.CloseWindows();
         if (!await Task.Run(() => game.WaitExit(TimeSpan.FromSeconds(30)), ct)) { game.Terminate(); game.WaitExit(TimeSpan.FromSeconds(10)); }
     }
+    /// <summary>
+    /// The gate's mutex belongs to the thread that waited for it, and requests resume on any pool
+    /// thread, so one thread of its own creates the gate, holds it until CloseAsync lets it go and
+    /// disposes it.
+    /// </summary>
+    Task<ProtectionGate> HoldGateAsync(Func<ProtectionGate> create)
+    {
+        var created = new TaskCompletionSource<ProtectionGate>(TaskCreationOptions.RunContinuationsAsynchronously); var release = gateRelease = new ManualResetEventSlim();
+        gateThread = new Thread(() =>
+        {
+            ProtectionGate held;
+            try { held = create(); } catch (Exception error) { created.SetException(error); return; }
+            created.SetResult(held); release.Wait(); held.Dispose();
+        }) { IsBackground = true };
+        gateThread.Start();
+        return created.Task;
+    }
     async Task CloseAsync()
     {
         if (bridge is not null) { await bridge.DisposeAsync(); bridge = null; }
-        gate?.Dispose(); gate = null; game?.Dispose(); game = null;
+        gateRelease?.Set(); gateThread?.Join(); gateRelease?.Dispose(); gateRelease = null; gateThread = null; gate = null;
+        game?.Dispose(); game = null;
     }
     /// <summary>Lets go of the bridge, protection and handle; a running game is left to the record.</summary>
     public ValueTask DisposeAsync() => new(CloseAsync());

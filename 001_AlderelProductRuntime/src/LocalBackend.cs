@@ -47,11 +47,12 @@ public sealed class LocalBackend : ILocalBackend, IDisposable
         var names = new HashSet<string>(StringComparer.Ordinal);
         foreach (var property in element.EnumerateObject()) { if (!names.Add(property.Name)) throw new InvalidDataException("Duplicate JSON property"); RequireUniqueKeys(property.Value); }
     }
-    /// <summary>Beyond the pin and readiness, the retained process must still own the listener.</summary>
+    /// <summary>Beyond the pin and readiness, the retained process must still live and own the listener.</summary>
     public async Task VerifyAsync(CancellationToken cancellationToken)
     {
         await remote.VerifyAsync(cancellationToken);
-        if (retained is null || retained.Exited || !WindowsProcesses.Listeners(Port).Any(l => l.Pid == retained.Identity.Pid)) throw new IOException("Backend listener bind or process identity differs.");
+        if (retained is null || retained.Exited) throw new ProcessGoneException();
+        if (!WindowsProcesses.Listeners(Port).Any(l => l.Pid == retained.Identity.Pid)) throw new IOException("Backend listener bind or process identity differs.");
     }
     public Task<HttpReply> SendAsync(string method, string path, Dictionary<string, string> headers, byte[] body, CancellationToken cancellationToken) => remote.SendAsync(method, path, headers, body, cancellationToken);
     public Task EnsureAsync(bool allowStart, CancellationToken cancellationToken = default) => EnsureAsync(allowStart, true, cancellationToken);
@@ -131,9 +132,19 @@ public sealed class LocalBackend : ILocalBackend, IDisposable
         }
         Save(state); retained.Dispose(); retained = null; remote.Detach();
     }
-    /// <summary>Stops a server this owner created; one it attached to keeps running and is only detached.</summary>
+    /// <summary>
+    /// Stops a server this owner created; one it attached to keeps running and is only detached.
+    /// A restarted owner that retains nothing yet acts on the server the receipt says still runs;
+    /// one already gone is recorded in the terminal state for its ownership.
+    /// </summary>
     public async Task ReleaseAsync(CancellationToken cancellationToken = default)
     {
+        if (retained is null && prior is not null && J.String(prior, "state") == "running")
+        {
+            Ownership = J.String(prior, "ownership"); var recorded = ProcessIdentity.FromJson(prior["process"]!.AsObject());
+            try { retained = RetainedProcess.Open(recorded.Pid, recorded, false, Port); }
+            catch (ProcessGoneException) { Save(Ownership == "created" ? "stopped" : "detached"); return; }
+        }
         if (Ownership == "created") { await StopAsync(true, cancellationToken); return; }
         if (Ownership == "attached") { Save("detached"); retained?.Dispose(); retained = null; remote.Detach(); }
     }

@@ -44,7 +44,6 @@ public static class Patcher
         for(var i=0;i<files.Count;i++)
         {
             string from=Path.Combine(source,files[i]), to=Path.Combine(destination,files[i]), partial=to+".partial";
-            if(new FileInfo(from).LinkTarget is not null) throw new IOException("Linked payload file refused: "+files[i]);
             Directory.CreateDirectory(Path.GetDirectoryName(to)!);
             string copied; long length;
             using(var input=new FileStream(from,FileMode.Open,FileAccess.Read,FileShare.Read))
