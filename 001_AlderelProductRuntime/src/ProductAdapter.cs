@@ -196,8 +196,9 @@ public sealed class ProductAdapter : IProductAdapter, IAsyncDisposable
                 data["state"]="cleaned";data["cleanupVerified"]=true;data["gameCleanupVerified"]=true;data["backendAdmitted"]=false;data["error"]=null;Save();
                 if(game!=null){await game.DisposeAsync();game=null;}environment=null;if(backend is IDisposable released)released.Dispose();backend=null;return Result();
             // The settings object receives RequireGameIdle so it can check that no game starts
-            // during the change.
-            case "readEnvironment":case "applyEnvironment":RequireGameIdle();if(backend is not LocalBackend local)throw new InvalidOperationException("Settings are available only for the local server");environment??=new EnvironmentSettings(config,local,Path.Combine(root,"environment"),RequireGameIdle);var environmentResult=J.String(request,"operation")=="readEnvironment"?await environment.ReadAsync(ct):await environment.ApplyAsync(request["settings"]!.AsObject(),J.String(request,"expectedRevision"),J.String(request,"requestId"),ct);data["state"]="backendReady";Save();var responseWithEnvironment=Result();responseWithEnvironment["settings"]=environmentResult;return responseWithEnvironment;
+            // during the change. Only an admitted connection returns to backendReady; an
+            // interrupted connect stays waiting until ensureBackend completes it.
+            case "readEnvironment":case "applyEnvironment":RequireGameIdle();if(backend is not LocalBackend local)throw new InvalidOperationException("Settings are available only for the local server");environment??=new EnvironmentSettings(config,local,Path.Combine(root,"environment"),RequireGameIdle);var environmentResult=J.String(request,"operation")=="readEnvironment"?await environment.ReadAsync(ct):await environment.ApplyAsync(request["settings"]!.AsObject(),J.String(request,"expectedRevision"),J.String(request,"requestId"),ct);if(J.Bool(data,"backendAdmitted",false))data["state"]="backendReady";Save();var responseWithEnvironment=Result();responseWithEnvironment["settings"]=environmentResult;return responseWithEnvironment;
             default:throw new InvalidDataException("Unsupported runtime operation");
         }
     }

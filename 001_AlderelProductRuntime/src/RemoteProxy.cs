@@ -117,8 +117,9 @@ public sealed class RemoteProxy : IAsyncDisposable
                 foreach(var h in reply.Headers) if(!HttpWire.Hop.Contains(h.Key)&&!exposed.Contains(h.Key))
                 {
                     // Absolute redirects must stay on the pinned https origin and are cut to path
-                    // and query, so the browser keeps talking to this proxy.
-                    string v=h.Value; if(h.Key.Equals("Location",StringComparison.OrdinalIgnoreCase)) { if(Uri.TryCreate(v,UriKind.Absolute,out var u)){ if(u.Scheme!="https"||u.Host!=backend.Origin.Host||u.Port!=backend.Origin.Port)throw new IOException("Foreign redirect refused"); v=u.PathAndQuery;} ValidateShopPath(v); }
+                    // and query, so the browser keeps talking to this proxy. A rooted path is
+                    // relative already, though Unix would read it as an absolute file URI.
+                    string v=h.Value; if(h.Key.Equals("Location",StringComparison.OrdinalIgnoreCase)) { if(!v.StartsWith('/')&&Uri.TryCreate(v,UriKind.Absolute,out var u)){ if(u.Scheme!="https"||u.Host!=backend.Origin.Host||u.Port!=backend.Origin.Port)throw new IOException("Foreign redirect refused"); v=u.PathAndQuery;} ValidateShopPath(v); }
                     hdrs.Add(new(h.Key,v));
                 }
                 // The reason phrase is fixed, and "Connection: close" limits each connection to
