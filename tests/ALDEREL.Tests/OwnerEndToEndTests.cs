@@ -28,7 +28,7 @@ public class OwnerEndToEndTests
         public void Install(JsonObject config)
         {
             Directory.CreateDirectory(temp.Sub("bin"));
-            foreach (var file in Directory.EnumerateFiles(Built.Output("001_AlderelProductRuntime"))) File.Copy(file, Path.Combine(temp.Sub("bin"), Path.GetFileName(file)));
+            foreach (var file in Directory.EnumerateFiles(Built.Output("Alderel.ProductRuntime"))) File.Copy(file, Path.Combine(temp.Sub("bin"), Path.GetFileName(file)));
             config["productRelease"] = true; config["stateDirectory"] = State;
             File.WriteAllText(temp.Sub("bin", "runtime-config.json"), config.ToJsonString());
         }
