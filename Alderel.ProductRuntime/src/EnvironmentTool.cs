@@ -19,10 +19,10 @@ internal sealed class EnvironmentTool : IEnvironmentAuthority
         // The manifest hash is checked before parsing, so the host path and file list come from
         // pinned content.
         if (SafePaths.Sha256(manifest) != J.String(spec, "toolManifestSha256")) throw new InvalidDataException("Environment tool manifest changed");
-        JsonObject m = DurableJson.Read(manifest);
-        JsonObject runtime = m["dotnet"]!.AsObject(); dotnet = J.String(runtime, "path");
+        JsonObject contents = DurableJson.Read(manifest);
+        JsonObject runtime = contents["dotnet"]!.AsObject(); dotnet = J.String(runtime, "path");
         if (SafePaths.Sha256(dotnet) != J.String(runtime, "sha256")) throw new InvalidDataException("Pinned .NET host changed");
-        JsonObject files = m["files"]!.AsObject();
+        JsonObject files = contents["files"]!.AsObject();
         // Each key must be a bare file name inside the tool directory, and that file must match
         // its recorded hash.
         foreach (var file in files)

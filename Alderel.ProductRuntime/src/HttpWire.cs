@@ -154,7 +154,7 @@ internal static class HttpWire
         // Shares total with the enclosing method, so the limit covers all chunks together. The
         // 120-second timeout restarts on every read, so it bounds idle time, not the whole
         // transfer.
-        async Task exact(long count)
+        async Task CopyExactAsync(long count)
         {
             var buffer = new byte[65536];
             while (count > 0)
@@ -198,7 +198,7 @@ internal static class HttpWire
                     }
                     break;
                 }
-                await exact(count);
+                await CopyExactAsync(count);
                 // Each chunk's data must be followed by an empty line.
                 if (await LineAsync(stream, 2, ct) != "") throw new IOException("Invalid chunk boundary");
             }
@@ -206,7 +206,7 @@ internal static class HttpWire
         else if (length is not null)
         {
             if (!Regex.IsMatch(length, @"\A[0-9]+\z") || !long.TryParse(length, out var bytes) || bytes > limit) throw new IOException("Invalid upstream length");
-            await exact(bytes);
+            await CopyExactAsync(bytes);
         }
         else
         {

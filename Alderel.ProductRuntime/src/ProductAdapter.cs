@@ -51,7 +51,7 @@ public sealed class ProductAdapter : IProductAdapter, IAsyncDisposable
         var admitted=J.Bool(data,"backendAdmitted",false)&&J.String(data,"state")!="cleaned";
         // An unadmitted local backend with no live binding is dropped, along with its game and
         // settings, so the local-or-external choice below is made again.
-        if(!admitted&&backend is LocalBackend local0){var binding=Path.Combine(root,"backend","product-backend.json");var prior=File.Exists(binding)?DurableJson.Read(binding):null;if(prior==null||J.String(prior,"state") is "stopped" or "detached"){if(prior!=null)RequireTerminalLocalReceipt(prior);local0.Dispose();backend=null;if(game!=null){await game.DisposeAsync();game=null;}environment=null;}}
+        if(!admitted&&backend is LocalBackend unadmitted){var binding=Path.Combine(root,"backend","product-backend.json");var prior=File.Exists(binding)?DurableJson.Read(binding):null;if(prior==null||J.String(prior,"state") is "stopped" or "detached"){if(prior!=null)RequireTerminalLocalReceipt(prior);unadmitted.Dispose();backend=null;if(game!=null){await game.DisposeAsync();game=null;}environment=null;}}
         if(!admitted&&backend is RemoteBackend){if(game!=null){await game.DisposeAsync();game=null;}environment=null;backend=null;}
         // While admitted, the earlier trusted pin is the default. Asking for a different non-empty
         // pin is refused until the session is released.
@@ -153,7 +153,7 @@ public sealed class ProductAdapter : IProductAdapter, IAsyncDisposable
     }
     /// <summary>Observes without requesting another launch.</summary>
     public async Task<JsonObject> PollAsync(CancellationToken ct=default)
-    {ct.ThrowIfCancellationRequested();if(J.String(data,"state")=="running"&&game!=null&&game.RunningAlive)return Result();if(!J.Bool(data,"gameSpawnIntent",false)&&J.String(data,"state")is "waiting" or "cleaned")return Result();if(!J.Bool(data,"gameSpawnIntent",false)&&J.String(data,"state")=="backendReady"&&backend is LocalBackend adapter&&adapter.Alive)return Result();return await ObserveAsync(ct);}
+    {ct.ThrowIfCancellationRequested();if(J.String(data,"state")=="running"&&game!=null&&game.RunningAlive)return Result();if(!J.Bool(data,"gameSpawnIntent",false)&&J.String(data,"state")is "waiting" or "cleaned")return Result();if(!J.Bool(data,"gameSpawnIntent",false)&&J.String(data,"state")=="backendReady"&&backend is LocalBackend local&&local.Alive)return Result();return await ObserveAsync(ct);}
     /// <summary>Reconciles every durable receipt without offering another launch while a game owns the session.</summary>
     public async Task<JsonObject> ObserveAsync(CancellationToken ct=default)
     {
@@ -170,7 +170,7 @@ public sealed class ProductAdapter : IProductAdapter, IAsyncDisposable
         // Once the game reports verified cleanup, the spawn fields are cleared and the session
         // returns to backendReady.
         if(J.Bool(data,"gameSpawnIntent",false))
-        {var observed=data;var result=await Game().ObserveAsync(ct);J.Merge(observed,result);if(J.Bool(data,"gameCleanupVerified",false)){data["gameSpawnIntent"]=false;data["gamePid"]=null;data["gameCreatedUtc"]=null;data["state"]="backendReady";}Save();}
+        {var result=await Game().ObserveAsync(ct);J.Merge(data,result);if(J.Bool(data,"gameCleanupVerified",false)){data["gameSpawnIntent"]=false;data["gamePid"]=null;data["gameCreatedUtc"]=null;data["state"]="backendReady";}Save();}
         else if(J.String(data,"state")=="backendReady")
         {
             if(backend is LocalBackend local)await local.WaitReadyAsync(ct);

@@ -34,7 +34,7 @@ internal sealed class ProtectionGate:IDisposable
             // Administrators and Authenticated Users, matching the access requested below.
             const string sddl="D:P(A;;0x00100001;;;SY)(A;;0x00100001;;;BA)(A;;0x00100001;;;AU)";
             const uint SddlRevision=1;
-            const uint slow=30000;
+            const uint WaitTimeout=30000;
             const uint MutexModifyState=0x00000001;const uint Synchronize=0x00100000;
             const uint Wait=0,AbandonedWait=0x00000080;
             if(!ConvertStringSecurityDescriptorToSecurityDescriptorW(sddl,SddlRevision,out var descriptor,0))
@@ -46,7 +46,7 @@ internal sealed class ProtectionGate:IDisposable
                 if(handle==0) throw new Win32Exception(Marshal.GetLastPInvokeError());
             }
             finally{LocalFree(descriptor);}
-            var status=WaitForSingleObject(handle,slow);
+            var status=WaitForSingleObject(handle,WaitTimeout);
             // An abandoned wait still grants ownership, so held is set before the throw and
             // Dispose releases the mutex.
             held=status is Wait or AbandonedWait;

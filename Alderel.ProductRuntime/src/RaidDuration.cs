@@ -21,7 +21,7 @@ public static class RaidDuration
         // Only these two routes carry time limits. A multiplier of 1 returns the original bytes
         // unchanged.
         if (multiplier == 1m || route is not ("/client/locations" or "/client/match/local/start")) return body;
-        var json = new JsonSerializerOptions { MaxDepth = 1024 };
+        var options = new JsonSerializerOptions { MaxDepth = 1024 };
         if (JsonNode.Parse(body, documentOptions: new JsonDocumentOptions { MaxDepth = 1024 }) is not JsonObject document
             || document["err"]?.GetValue<int>() != 0 || document["data"] is not JsonObject data) return body;
         var changed = false;
@@ -45,6 +45,6 @@ public static class RaidDuration
             foreach (var node in locations) if (node.Value is JsonObject location) Scale(location);
         if (route == "/client/match/local/start" && data["locationLoot"] is JsonObject local) Scale(local);
         // Re-serialises only when a value was scaled, so untouched responses stay byte-identical.
-        return changed ? JsonSerializer.SerializeToUtf8Bytes(document, json) : body;
+        return changed ? JsonSerializer.SerializeToUtf8Bytes(document, options) : body;
     }
 }

@@ -113,18 +113,18 @@ public sealed class RemoteProxy : IAsyncDisposable
                 var reply=await HttpWire.ReadHeadAsync(upstream,deadline.Token); int status=int.Parse(reply.StartLine.Split(' ')[1]); Remember(reply.Headers);
                 // Headers named in the upstream Connection header are hop-specific and are dropped
                 // along with the standard hop headers.
-                var hdrs=new List<KeyValuePair<string,string>>(); var exposed=(reply.Single("Connection")??"").Split(',').Select(x=>x.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var forwarded=new List<KeyValuePair<string,string>>(); var exposed=(reply.Single("Connection")??"").Split(',').Select(x=>x.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 foreach(var h in reply.Headers) if(!HttpWire.Hop.Contains(h.Key)&&!exposed.Contains(h.Key))
                 {
                     // Absolute redirects must stay on the pinned https origin and are cut to path
                     // and query, so the browser keeps talking to this proxy. A rooted path is
                     // relative already, though Unix would read it as an absolute file URI.
                     string v=h.Value; if(h.Key.Equals("Location",StringComparison.OrdinalIgnoreCase)) { if(!v.StartsWith('/')&&Uri.TryCreate(v,UriKind.Absolute,out var u)){ if(u.Scheme!="https"||u.Host!=backend.Origin.Host||u.Port!=backend.Origin.Port)throw new IOException("Foreign redirect refused"); v=u.PathAndQuery;} ValidateShopPath(v); }
-                    hdrs.Add(new(h.Key,v));
+                    forwarded.Add(new(h.Key,v));
                 }
                 // The reason phrase is fixed, and "Connection: close" limits each connection to
                 // one exchange.
-                var sb=new StringBuilder($"HTTP/1.1 {status} Response\r\nConnection: close\r\n"); foreach(var h in hdrs)sb.Append(h.Key).Append(": ").Append(h.Value).Append("\r\n"); sb.Append("\r\n");
+                var sb=new StringBuilder($"HTTP/1.1 {status} Response\r\nConnection: close\r\n"); foreach(var h in forwarded)sb.Append(h.Key).Append(": ").Append(h.Value).Append("\r\n"); sb.Append("\r\n");
                 // Once headers are sent, a failure can no longer become a 502, so only the
                 // connection is dropped.
                 await stream.WriteAsync(Encoding.ASCII.GetBytes(sb.ToString()),deadline.Token); started=true;
@@ -181,10 +181,10 @@ public sealed class RemoteProxy : IAsyncDisposable
         // Offered subprotocols go upstream, and only the one upstream picks is echoed in the 101.
         foreach(var p in (head.Single("Sec-WebSocket-Protocol")??"").Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries))upstream.Options.AddSubProtocol(p);
         if(!shop&&head.Single("Sec-WebSocket-Extensions")!=null)throw new IOException("Native websocket compression refused");
-        Uri upstrUri=new UriBuilder(backend.Origin){Scheme="wss",Path=target.Split('?',2)[0],Query=target.Contains('?')?target[(target.IndexOf('?')+1)..]:""}.Uri;
+        Uri upstreamUri=new UriBuilder(backend.Origin){Scheme="wss",Path=target.Split('?',2)[0],Query=target.Contains('?')?target[(target.IndexOf('?')+1)..]:""}.Uri;
         // Upstream connects before the 101 is written, so a failure here still lets the caller
         // answer 502.
-        using(CancellationTokenSource connect=CancellationTokenSource.CreateLinkedTokenSource(ct)){connect.CancelAfter(TimeSpan.FromSeconds(30));await upstream.ConnectAsync(upstrUri,connect.Token);}
+        using(CancellationTokenSource connect=CancellationTokenSource.CreateLinkedTokenSource(ct)){connect.CancelAfter(TimeSpan.FromSeconds(30));await upstream.ConnectAsync(upstreamUri,connect.Token);}
         // Handshake accept value: base64 of SHA-1 over the client key plus the fixed websocket
         // GUID.
         var accept=Convert.ToBase64String(System.Security.Cryptography.SHA1.HashData(Encoding.ASCII.GetBytes(key+"258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
