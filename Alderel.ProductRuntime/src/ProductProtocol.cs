@@ -182,7 +182,7 @@ public sealed class ProductOwner : IAsyncDisposable
         // Refreshes the stored state after a failure. Errors from this observe are swallowed so
         // the original error is the one reported.
         try { var observed = await adapter.ObserveAsync(); Reconcile(observed); } catch { }
-        if (error is StartupObservationTimeoutException) return Failed(request, ProductProtocol.SafeError(error), "startup_observation_timeout");
+        if (error is StartupObservationTimeoutException) return Failed(request, ProductProtocol.SafeError(error), StartupObservationTimeoutException.ErrorCode);
         if (error is CertificateTrustRequiredException trust)
             return Reply(request, new JsonObject { ["state"] = "failed", ["error"] = ProductProtocol.SafeError(error), ["backendUrl"] = trust.BackendUrl, ["backendTlsSha256"] = trust.CertificateSha256, ["certificateTrustRequired"] = true });
         return Failed(request, ProductProtocol.SafeError(error));

@@ -69,7 +69,7 @@ public sealed class RemoteProxy : IAsyncDisposable
     }
     string SessionCookie(WireHead head)
     {
-        var incoming=((head.Single("Cookie")??"")).Split(';',StringSplitOptions.RemoveEmptyEntries).Select(p=>p.Trim().Split('=',2)).Where(p=>p.Length==2).ToArray();
+        var incoming=(head.Single("Cookie")??"").Split(';',StringSplitOptions.RemoveEmptyEntries).Select(p=>p.Trim().Split('=',2)).Where(p=>p.Length==2).ToArray();
         // Client cookies pass only when their value equals one learned from upstream; any client
         // PHPSESSID is dropped and the profile's always appended.
         lock(cookies) return string.Join("; ",incoming.Where(p=>p[0]!="PHPSESSID"&&cookies.GetValueOrDefault(p[0])==p[1]).Select(p=>p[0]+"="+p[1]).Append("PHPSESSID="+profile));
@@ -129,9 +129,9 @@ public sealed class RemoteProxy : IAsyncDisposable
                 // connection is dropped.
                 await stream.WriteAsync(Encoding.ASCII.GetBytes(sb.ToString()),deadline.Token); started=true;
                 var sse=(reply.Single("Content-Type")??"").StartsWith("text/event-stream",StringComparison.OrdinalIgnoreCase);
-                // Bodies are capped at 256 MiB (268435456) unless the reply is an event stream;
+                // Bodies are capped at 256 MiB unless the reply is an event stream;
                 // HEAD replies carry no body.
-                if(method!="HEAD") await HttpWire.CopyResponseBodyAsync(upstream,reply,stream,sse?long.MaxValue:268435456,stop.Token);
+                if(method!="HEAD") await HttpWire.CopyResponseBodyAsync(upstream,reply,stream,sse?long.MaxValue:RemoteBackend.ResponseLimit,stop.Token);
                 await backend.VerifyAsync(stop.Token);
             }
             catch(Exception e) when (e is IOException or OperationCanceledException or SocketException or AuthenticationException or FormatException or WebSocketException)
