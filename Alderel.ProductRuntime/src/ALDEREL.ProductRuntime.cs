@@ -1,19 +1,6 @@
 using System;
-using System.Buffers;
-using System.Collections.Concurrent;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 
 namespace Alderel.ProductRuntime;
 

@@ -1,11 +1,5 @@
-using System.Net;
 using System.IO;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 namespace Alderel.ProductRuntime;
 /// <summary>Durable main controller used by the single-owner native host.</summary>
 public sealed class ProductAdapter : IProductAdapter, IAsyncDisposable

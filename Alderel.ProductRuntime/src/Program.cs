@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using System.Runtime.InteropServices;
 using AlderelReleaseSupport;
 
 namespace Alderel.ProductRuntime;

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
-using AlderelReleaseSupport;
 
 namespace Alderel.ProductRuntime;
 /// <summary>

@@ -1,18 +1,5 @@
 using System.Buffers;
-
-
-using System.Diagnostics.CodeAnalysis;
-
-using System.IO.MemoryMappedFiles;
-
 using System.Security.Cryptography;
-
-using System.Security.Cryptography.X509Certificates;
-
-
-
-
-using System.Collections.Concurrent;
 using System.Text;
 
 namespace DirectoryDelta;
